@@ -80,15 +80,15 @@ namespace LaunchDelayedReboot
             Trace.WriteLine("doLaunchDelayedReboot->PRReboot.exe Path: {0}", path);
             if (System.IO.File.Exists(path))
             {
-                Process generatotProc = new Process();
+                Process prRebootProc = new Process();
                 try
                 {
-                    generatotProc.StartInfo.FileName = path;
-                    generatotProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    generatotProc.StartInfo.Arguments = arguments;
-                    generatotProc.StartInfo.UseShellExecute = true;
-                    generatotProc.StartInfo.ErrorDialog = true;
-                    generatotProc.Start();
+                    prRebootProc.StartInfo.FileName = path;
+                    prRebootProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    prRebootProc.StartInfo.Arguments = arguments;
+                    prRebootProc.StartInfo.UseShellExecute = true;
+                    prRebootProc.StartInfo.ErrorDialog = true;
+                    prRebootProc.Start();
                 }
                 catch (System.ComponentModel.Win32Exception exc)
                 {
