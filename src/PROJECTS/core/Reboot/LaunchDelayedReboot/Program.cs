@@ -92,8 +92,7 @@ namespace LaunchDelayedReboot
                 }
                 catch (System.ComponentModel.Win32Exception exc)
                 {
-                    int errorCode = exc.ErrorCode;
-                    System.Windows.Forms.MessageBox.Show(String.Format(MSG_PROBLEM_PRREBOOT, errorCode.ToString()), MSG_PROBLEM_PRREBOOT_TITLE);
+                    System.Windows.Forms.MessageBox.Show(String.Format(MSG_PROBLEM_PRREBOOT, exc.ErrorCode), MSG_PROBLEM_PRREBOOT_TITLE);
                 }
             }
             else
